@@ -1,0 +1,234 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using System.Threading;
+using System.IO;
+
+namespace SpamBasher
+{
+    public class MailProxyServer
+    {
+        private string CRLF = "\r\n";
+        Socket connection;
+        Thread readThread;
+        private POP3client pOP3ClientToMailServer = new POP3client();
+        NetworkStream socketStream;
+        StreamReader RdStrm;
+        private MailAccount mailAccount;
+        private string pop3server = "";
+        private string username = "";
+        private string password = "";
+        private StatusBar statusBar;
+        private bool serverStarted;
+        private MainForm mainForm;
+
+        public MailProxyServer(StatusBar _statusBar, MainForm _mainForm)
+        {
+            this.statusBar = _statusBar;
+            this.mainForm = _mainForm;
+        }
+
+        public void startProxyServerThread()
+        {
+            try
+            {
+                readThread = new System.Threading.Thread(new System.Threading.ThreadStart(this.runServer));
+                readThread.Start();
+                this.serverStarted = true;
+            }
+            catch (Exception)
+            {
+            }
+        }
+        public void stopProxyServerThread()
+        {
+            if (this.serverStarted)
+            {
+                readThread.Abort();
+            }
+        }
+        public bool isServerStarted()
+        {
+            return this.serverStarted;
+        }
+        private void runServer()
+        {
+            TcpListener myList;
+            string dataFromMailClient = "";
+            try
+            {
+                myList = new TcpListener(IPAddress.Loopback, 110);
+                myList.Start();
+                while (1 == 1)
+                {
+                    statusBar.Text = "Mail proxy server er aktiveret. Venter på forbindelse.";
+                    connection = myList.AcceptSocket();
+                    socketStream = new NetworkStream(connection);
+                    RdStrm = new StreamReader(socketStream);
+                    statusBar.Text = "Forbindelse modtaget.";
+                    sendDataToMailClient("+OK POP3 server ready" + CRLF);
+                    do
+                    {
+                        try
+                        {
+                            dataFromMailClient = RdStrm.ReadLine();
+                            handlePOP3Commands(dataFromMailClient);
+                        }
+                        catch (Exception)
+                        {
+                            break;
+                        }
+                    }
+                    while ((dataFromMailClient != "terminate") && (connection.Connected));
+                    socketStream.Close();
+                    RdStrm.Close();
+                    connection.Close();
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+        private void handlePOP3Commands(string _dataFromMailClient)
+        {
+            string dataFromMailServer = "";
+            string messageNo = "";
+            statusBar.Text = "Modtaget kommando: " + _dataFromMailClient.Substring(0, 4);
+
+            if (_dataFromMailClient.IndexOf("USER") > -1)
+            {
+                pop3server = _dataFromMailClient.Substring(_dataFromMailClient.IndexOf("/") + 1, _dataFromMailClient.Length - _dataFromMailClient.IndexOf("/") - 1);
+                username = _dataFromMailClient.Substring(5, _dataFromMailClient.IndexOf("/") - 5);
+                pOP3ClientToMailServer.connect(pop3server);
+                sendDataToMailClient(pOP3ClientToMailServer.USER(username) + CRLF);
+            }
+            if (_dataFromMailClient.IndexOf("AUTH") > -1)
+            {
+                sendDataToMailClient(pOP3ClientToMailServer.USER() + CRLF);
+            }
+            if (_dataFromMailClient.IndexOf("CAPA") > -1)
+            {
+                sendDataToMailClient(pOP3ClientToMailServer.USER() + CRLF);
+            }
+            if (_dataFromMailClient.IndexOf("PASS") > -1)
+            {
+                password = _dataFromMailClient.Substring(5, _dataFromMailClient.Length - 5);
+                this.mailAccount = new MailAccount();
+                this.mailAccount = this.mailAccount.findFromPOP3(this.pop3server);
+                ProgramSettings programSettings = new ProgramSettings();
+                programSettings.loadSettings();
+                // Create new mail account
+                if ((this.mailAccount.server == "") && programSettings.useAccountAutoCreate)
+                {
+                    this.mailAccount.server = this.pop3server;
+                    this.mailAccount.username = username;
+                    this.mailAccount.password = password;
+                    this.mailAccount.insert();
+                }
+                sendDataToMailClient(pOP3ClientToMailServer.PASS(password) + CRLF);
+            }
+            if (_dataFromMailClient.IndexOf("STAT") > -1)
+            {
+                sendDataToMailClient(pOP3ClientToMailServer.STAT() + CRLF);
+            }
+            if (_dataFromMailClient.IndexOf("QUIT") > -1)
+            {
+                sendDataToMailClient(pOP3ClientToMailServer.QUIT() + CRLF);
+            }
+            if (_dataFromMailClient.IndexOf("RETR") > -1)
+            {
+                messageNo = _dataFromMailClient.Substring(5, _dataFromMailClient.Length - 5);
+                pOP3ClientToMailServer.RETRProxy(System.Convert.ToInt32(messageNo), socketStream);
+            }
+            if (_dataFromMailClient.IndexOf("DELE") > -1)
+            {
+                messageNo = _dataFromMailClient.Substring(5, _dataFromMailClient.Length - 5);
+                sendDataToMailClient(pOP3ClientToMailServer.DELE(System.Convert.ToInt32(messageNo)) + "." + CRLF);
+            }
+            if ((_dataFromMailClient.IndexOf("LIST") > -1) || (_dataFromMailClient.IndexOf("UIDL") > -1))
+            {
+                dataFromMailServer = pOP3ClientToMailServer.LIST() + "." + CRLF;
+                checkMails(dataFromMailServer, pOP3ClientToMailServer, mailAccount, socketStream);
+            }
+        }
+        private void checkMails(string theReply, POP3client _pop3Client, MailAccount _mailAccount, NetworkStream _socketStream)
+        {
+            string theReplyLine;
+            int i, j, k, l;
+            MailMessage mailMessage;
+            byte[] bytes;
+            bool containsSpam = false;
+            i = 0; j = 0; k = theReply.Length;
+            mailMessage = new MailMessage();
+             while (i < k)
+             {
+                 // Divide the reply into single messages, and list them one by one.
+                 l = theReply.IndexOf("\n", i);
+                 theReplyLine = theReply.Substring(i, l+1-i);
+                 i = l+1;
+                 containsSpam = false;
+                 if (theReplyLine.Substring(0, 1) != "+" && theReplyLine.Substring(0, 1) != "." && theReplyLine.Substring(0, 1) != "\r")
+                 {
+                     j = System.Convert.ToInt32(theReplyLine.Substring(0, theReplyLine.IndexOf(" ")));
+                     mailMessage.setMailMessageString(_pop3Client.RETRHeader(j));
+
+                     if ((!containsSpam) && (mailAccount.UseWhiteList))
+                     {
+                         Whitelist whitelist;
+                         whitelist = new Whitelist();
+                         if (!whitelist.find(mailMessage.from.Trim()))
+                         {
+                             containsSpam = true;
+                         }
+                     }
+                     if ((!containsSpam) && (mailAccount.UseEmptySubjectBlock))
+                     {
+                         if (mailMessage.subject.Trim() == "")
+                         { containsSpam = true; }
+                     }
+                     if ((!containsSpam) && (mailAccount.UseBaysianFilter))
+                     {
+                         BaysianFilter filter = new BaysianFilter(mailMessage.subject);
+                         if (filter.isSpam()) { containsSpam = true; }
+                     }
+                     if ((!containsSpam) && (mailAccount.UseExternalFilter))
+                     {
+                         if (mailMessage.spamCheck())
+                         { containsSpam = true; }
+                     }
+                     
+                     if (containsSpam)
+                     {
+                         ProgramSettings programSettings = new ProgramSettings();
+                         programSettings.loadSettings();
+                         if (programSettings.useLogDeletedEmails)
+                         {
+                             Log log = new Log();
+                             log.LogSender = mailMessage.from;
+                             log.LogSubject = mailMessage.subject;
+                             log.insert();
+                         }
+                         _pop3Client.DELE(j);
+                     }
+                     else
+                     {
+                         bytes = System.Text.Encoding.ASCII.GetBytes(theReplyLine.ToCharArray());
+                         _socketStream.Write(bytes, 0, bytes.Length);
+                     }
+                 }
+                 else
+                 {
+                     bytes = System.Text.Encoding.ASCII.GetBytes(theReplyLine.ToCharArray());
+                     _socketStream.Write(bytes, 0, bytes.Length);
+                 }
+             }
+        }
+
+        private void sendDataToMailClient(string _data)
+        {
+            byte[] strData = System.Text.Encoding.ASCII.GetBytes(_data.ToCharArray());
+            socketStream.Write(strData, 0, strData.Length);
+        }
+    }
+}
