@@ -31,7 +31,7 @@ namespace SpamBasher
                 {
                     if (from.Length > 7)
                     {
-                        from = from.Substring(6, from.Length - 7);
+                        from = from.Substring(6, from.Length - 6);
                     }
                 }
                 else
