@@ -9,7 +9,7 @@ namespace SpamBasher
     /// </summary>
     public class DataFile
     {
-        public static string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SpamBasher.xml");
+        private static string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SpamBasher.xml");
         private static object fileLock = new object();
 
         public static DataSet load()
