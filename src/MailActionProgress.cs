@@ -203,7 +203,7 @@ namespace SpamBasher
             spamcount = 0;
             MailMessage mailMessage = new MailMessage();
             filterSpam = new BaysianFilter("");
-            listViewMessages.Items.Clear();
+            invokeOnUIThread(delegate { listViewMessages.Items.Clear(); });
 			// Connect to the mailserver and check if there are any new emails.
 			POP3client pop3Client = new POP3client();
             pop3Client.connect(mailAccount.server);
@@ -215,10 +215,13 @@ namespace SpamBasher
 			{
 				emailscount = theReply.Substring((theReply.IndexOf(" ")+1), (theReply.Length - theReply.IndexOf(" ")-1));
 				emailscount = emailscount.Substring(0, emailscount.IndexOf(" "));
-				labelEmailsCount.Text = emailscount;
-				progressBarMailAction.Maximum = System.Convert.ToInt32(emailscount);
-				progressBarMailAction.Minimum = 0;
-				progressBarMailAction.Step = 1;
+				invokeOnUIThread(delegate
+				{
+					labelEmailsCount.Text = emailscount;
+					progressBarMailAction.Maximum = System.Convert.ToInt32(emailscount);
+					progressBarMailAction.Minimum = 0;
+					progressBarMailAction.Step = 1;
+				});
 
 				// Read the headers of all mails.
 				theReply = pop3Client.LIST();
@@ -231,7 +234,7 @@ namespace SpamBasher
                     if (theReplyLine.Substring(0, 1) != "+" && theReplyLine.Substring(0, 1) != "." && theReplyLine.Substring(0, 1) != "\r")
                     {
                         l++;
-                        labelEmailsProgress.Text = l.ToString() + "/" + emailscount;
+                        invokeOnUIThread(delegate { labelEmailsProgress.Text = l.ToString() + "/" + emailscount; });
                         idx = System.Convert.ToInt32(theReplyLine.Substring(0, theReplyLine.IndexOf(" ")));
                         mailMessage = new MailMessage();
                         mailMessage.setMailMessageString(pop3Client.RETRHeader(idx));
@@ -296,42 +299,61 @@ namespace SpamBasher
                                 pop3Client.DELE(idx);
                             }
                         }
-                        if (!deleteSpam)
+                        invokeOnUIThread(delegate
                         {
-                       	    listViewMessages.Items.Add(item).SubItems.Add(mailMessage.from);
-	                        item.SubItems.Add(mailMessage.subject);
-                        	item.SubItems.Add("");
-                        	if (mailAccount.UseBaysianFilter)
-                        	{
-                        		item.SubItems.Add(filterSpam.spamRating().ToString());
-                        	}
-                        	else
-                        	{
-                        		item.SubItems.Add("");
+                            if (!deleteSpam)
+                            {
+                           	    listViewMessages.Items.Add(item).SubItems.Add(mailMessage.from);
+		                        item.SubItems.Add(mailMessage.subject);
+                            	item.SubItems.Add("");
+                            	if (mailAccount.UseBaysianFilter)
+                            	{
+                            		item.SubItems.Add(new BaysianFilter(mailMessage.subject).spamRating().ToString());
+                            	}
+                            	else
+                            	{
+                            		item.SubItems.Add("");
+								}
 							}
-						}
-                        progressBarMailAction.PerformStep();
-                        labelSpamCount.Text = spamcount.ToString();
+                            progressBarMailAction.PerformStep();
+                            labelSpamCount.Text = spamcount.ToString();
+                        });
                     }
                 }
 
 			}
 			pop3Client.QUIT();
             actionActive = false;
-            if (!deleteSpam && programsettings.useAutoCloseMailProgress)
+            invokeOnUIThread(delegate
             {
-                this.Close();
-            }
-            if (deleteSpam && programsettings.useAutoCloseSpamMailProgress)
+                if (!deleteSpam && programsettings.useAutoCloseMailProgress)
+                {
+                    this.Close();
+                }
+                if (deleteSpam && programsettings.useAutoCloseSpamMailProgress)
+                {
+                    this.Close();
+                }
+                if (autoClose)
+                {
+                    this.Close();
+                }
+                buttonOK.Enabled = true;
+                buttonCancel.Enabled = false;
+            });
+        }
+
+        // The dialog's controls and the list belong to the window's thread: listMessages runs on its own thread and changes them there.
+        private void invokeOnUIThread(MethodInvoker _action)
+        {
+            if (this.InvokeRequired)
             {
-                this.Close();
+                this.Invoke(_action);
             }
-            if (autoClose)
+            else
             {
-                this.Close();
+                _action();
             }
-            buttonOK.Enabled = true;
-            buttonCancel.Enabled = false;
         }
 
         private void MailActionProgress_VisibleChanged(object sender, System.EventArgs e)

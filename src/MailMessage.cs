@@ -60,7 +60,7 @@ namespace SpamBasher
         public bool spamCheck()
         {
             int timeout = 25;
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create("http://spamfilter.example/spambasher/spamfilter.asp?act=chkspammer&spammer=" + from + "&subject=" + this.stripInvalidChars(this.subject));
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create("http://spamfilter.example/spambasher/spamfilter.asp?act=chkspammer&spammer=" + Uri.EscapeDataString(from) + "&subject=" + this.stripInvalidChars(this.subject));
             req.AllowAutoRedirect = true;
             req.MaximumAutomaticRedirections = 3;
             req.UserAgent = "Norbury SpamBasher";

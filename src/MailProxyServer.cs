@@ -12,6 +12,7 @@ namespace SpamBasher
         private string CRLF = "\r\n";
         Socket connection;
         Thread readThread;
+        TcpListener myList;
         private POP3client pOP3ClientToMailServer = new POP3client();
         NetworkStream socketStream;
         StreamReader RdStrm;
@@ -34,8 +35,8 @@ namespace SpamBasher
             try
             {
                 readThread = new System.Threading.Thread(new System.Threading.ThreadStart(this.runServer));
-                readThread.Start();
                 this.serverStarted = true;
+                readThread.Start();
             }
             catch (Exception)
             {
@@ -45,7 +46,9 @@ namespace SpamBasher
         {
             if (this.serverStarted)
             {
+                myList.Stop();
                 readThread.Abort();
+                readThread.Join();
             }
         }
         public bool isServerStarted()
@@ -54,7 +57,6 @@ namespace SpamBasher
         }
         private void runServer()
         {
-            TcpListener myList;
             string dataFromMailClient = "";
             try
             {
@@ -62,11 +64,11 @@ namespace SpamBasher
                 myList.Start();
                 while (1 == 1)
                 {
-                    statusBar.Text = "Mail proxy server er aktiveret. Venter på forbindelse.";
+                    setStatusBarText("Mail proxy server er aktiveret. Venter på forbindelse.");
                     connection = myList.AcceptSocket();
                     socketStream = new NetworkStream(connection);
                     RdStrm = new StreamReader(socketStream);
-                    statusBar.Text = "Forbindelse modtaget.";
+                    setStatusBarText("Forbindelse modtaget.");
                     sendDataToMailClient("+OK POP3 server ready" + CRLF);
                     do
                     {
@@ -88,13 +90,16 @@ namespace SpamBasher
             }
             catch (Exception)
             {
+                myList.Stop();
+                this.serverStarted = false;
+                setStatusBarText("Mail proxy server er ikke aktiveret.");
             }
         }
         private void handlePOP3Commands(string _dataFromMailClient)
         {
             string dataFromMailServer = "";
             string messageNo = "";
-            statusBar.Text = "Modtaget kommando: " + _dataFromMailClient.Substring(0, 4);
+            setStatusBarText("Modtaget kommando: " + _dataFromMailClient.Substring(0, 4));
 
             if (_dataFromMailClient.IndexOf("USER") > -1)
             {
@@ -148,7 +153,7 @@ namespace SpamBasher
             }
             if ((_dataFromMailClient.IndexOf("LIST") > -1) || (_dataFromMailClient.IndexOf("UIDL") > -1))
             {
-                dataFromMailServer = pOP3ClientToMailServer.LIST() + "." + CRLF;
+                dataFromMailServer = ((_dataFromMailClient.IndexOf("UIDL") > -1) ? pOP3ClientToMailServer.UIDL() : pOP3ClientToMailServer.LIST()) + "." + CRLF;
                 checkMails(dataFromMailServer, pOP3ClientToMailServer, mailAccount, socketStream);
             }
         }
@@ -223,6 +228,19 @@ namespace SpamBasher
                      _socketStream.Write(bytes, 0, bytes.Length);
                  }
              }
+        }
+
+        // The status bar belongs to the main window's thread: a change from the proxy's thread is sent there.
+        private void setStatusBarText(string _text)
+        {
+            if (statusBar.InvokeRequired)
+            {
+                statusBar.BeginInvoke(new MethodInvoker(delegate { statusBar.Text = _text; }));
+            }
+            else
+            {
+                statusBar.Text = _text;
+            }
         }
 
         private void sendDataToMailClient(string _data)

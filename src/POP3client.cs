@@ -86,6 +86,11 @@ namespace SpamBasher
             return multiLineCommand("LIST");
         }
 
+        public string UIDL()
+        {
+            return multiLineCommand("UIDL");
+        }
+
         public string RETRHeader(int _messageNo)
         {
             string reply = multiLineCommand("TOP " + _messageNo + " 0");

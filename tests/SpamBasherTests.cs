@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
@@ -56,7 +57,9 @@ namespace SpamBasher.Tests
         {
             Reset(true, Clean, Spam);
             ListView listView = new ListView();
-            new MailActionProgress(listView, new MailAccount().findFromPOP3(Server), false, false).listMessages();
+            // As from the main window: the dialog lists on its own thread, which may touch no control directly.
+            Control.CheckForIllegalCrossThreadCalls = true;
+            new MailActionProgress(listView, new MailAccount().findFromPOP3(Server), false, true).ShowDialog();
             string[] items = listView.Items.Cast<ListViewItem>().Select(item => item.SubItems[1].Text + "|" + item.SubItems[2].Text + "|" + item.Checked).OrderBy(s => s).ToArray();
             Assert.Equal(new[] { "bob@example.org|Hello there|False", "spammer@example.com|Cheap viagra|True" }, items);
         }
@@ -75,8 +78,8 @@ namespace SpamBasher.Tests
         public void ProxyCreatesTheAccountAndHidesAndDeletesTheSpam()
         {
             Reset(false, Clean, Spam);
-            MailProxyServer proxy = new MailProxyServer(new StatusBar(), new MainForm());
-            proxy.startProxyServerThread();
+            MainForm mainForm = new MainForm();
+            MailProxyServer proxy = StartProxy(mainForm);
             try
             {
                 MailClient client = new MailClient();
@@ -95,13 +98,59 @@ namespace SpamBasher.Tests
                 Assert.Single(list);
                 string[] message = client.multiLineCommand("RETR " + list[0].Split(' ')[0]);
                 Assert.Equal(Clean, string.Join("\r\n", message) + "\r\n");
+                string[] uidl = client.multiLineCommand("UIDL");
                 client.quit();
                 Assert.Equal(new[] { Clean }, Mailbox());
+                client = new MailClient(Server);
+                client.command("USER test");
+                client.command("PASS secret");
+                Assert.Equal(uidl[0].Split(' ')[1], client.multiLineCommand("UIDL")[0].Split(' ')[1]);
+                client.quit();
             }
             finally
             {
                 proxy.stopProxyServerThread();
+                mainForm.Dispose();
             }
+        }
+
+        [Fact]
+        public void ProxyStartsAgainAfterStopAndStopsWhenThePortIsTaken()
+        {
+            Reset(false);
+            MainForm mainForm = new MainForm();
+            MailProxyServer proxy = StartProxy(mainForm);
+            new MailClient().quit();
+            proxy.stopProxyServerThread();
+            proxy.startProxyServerThread();
+            new MailClient().quit();
+            proxy.stopProxyServerThread();
+            TcpListener taken = new TcpListener(IPAddress.Loopback, 110);
+            taken.Start();
+            try
+            {
+                proxy.startProxyServerThread();
+                for (int i = 0; i < 50 && proxy.isServerStarted(); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.False(proxy.isServerStarted());
+            }
+            finally
+            {
+                taken.Stop();
+                mainForm.Dispose();
+            }
+        }
+
+        // A proxy as the main window has it, whose status bar belongs to the test's thread.
+        static MailProxyServer StartProxy(MainForm _mainForm)
+        {
+            Control.CheckForIllegalCrossThreadCalls = true;
+            _mainForm.Show();
+            MailProxyServer proxy = new MailProxyServer((StatusBar)_mainForm.Controls["statusBar"], _mainForm);
+            proxy.startProxyServerThread();
+            return proxy;
         }
 
         [Fact]
@@ -166,21 +215,23 @@ namespace SpamBasher.Tests
             Assert.True(mailMessage.spamCheck());
             mailMessage.setMailMessageString("From: bob@example.org\r\nSubject: Hello there\r\n");
             Assert.False(mailMessage.spamCheck());
+            mailMessage.setMailMessageString("From: news+offers@example.com\r\nSubject: Weekly news\r\n");
+            Assert.True(mailMessage.spamCheck());
         }
     }
 
-    // A mail client's side of a POP3 session with the proxy on 127.0.0.1:110.
+    // A mail client's side of a POP3 session with the proxy on 127.0.0.1:110, or with a server.
     class MailClient
     {
         TcpClient tcpClient;
         StreamReader reader;
         StreamWriter writer;
 
-        public MailClient()
+        public MailClient(string _server = "127.0.0.1")
         {
             for (int i = 0; tcpClient == null; i++)
             {
-                try { tcpClient = new TcpClient("127.0.0.1", 110); }
+                try { tcpClient = new TcpClient(_server, 110); }
                 catch (SocketException) when (i < 50) { Thread.Sleep(100); }
             }
             reader = new StreamReader(tcpClient.GetStream());
