@@ -12,10 +12,10 @@ namespace SpamBasher
         private string CRLF = "\r\n";
         Socket connection;
         Thread readThread;
-        TcpListener myList;
-        private POP3client pOP3ClientToMailServer = new POP3client();
+        TcpListener tcpListener;
+        private POP3client pop3ClientToMailServer = new POP3client();
         NetworkStream socketStream;
-        StreamReader RdStrm;
+        StreamReader readStream;
         private MailAccount mailAccount;
         private string pop3server = "";
         private string username = "";
@@ -46,7 +46,7 @@ namespace SpamBasher
         {
             if (this.serverStarted)
             {
-                myList.Stop();
+                tcpListener.Stop();
                 readThread.Abort();
                 readThread.Join();
             }
@@ -60,21 +60,21 @@ namespace SpamBasher
             string dataFromMailClient = "";
             try
             {
-                myList = new TcpListener(IPAddress.Loopback, 110);
-                myList.Start();
+                tcpListener = new TcpListener(IPAddress.Loopback, 110);
+                tcpListener.Start();
                 while (1 == 1)
                 {
                     setStatusBarText("Mail proxy server er aktiveret. Venter på forbindelse.");
-                    connection = myList.AcceptSocket();
+                    connection = tcpListener.AcceptSocket();
                     socketStream = new NetworkStream(connection);
-                    RdStrm = new StreamReader(socketStream);
+                    readStream = new StreamReader(socketStream);
                     setStatusBarText("Forbindelse modtaget.");
                     sendDataToMailClient("+OK POP3 server ready" + CRLF);
                     do
                     {
                         try
                         {
-                            dataFromMailClient = RdStrm.ReadLine();
+                            dataFromMailClient = readStream.ReadLine();
                             handlePOP3Commands(dataFromMailClient);
                         }
                         catch (Exception)
@@ -84,13 +84,13 @@ namespace SpamBasher
                     }
                     while ((dataFromMailClient != "terminate") && (connection.Connected));
                     socketStream.Close();
-                    RdStrm.Close();
+                    readStream.Close();
                     connection.Close();
                 }
             }
             catch (Exception)
             {
-                myList.Stop();
+                tcpListener.Stop();
                 this.serverStarted = false;
                 setStatusBarText("Mail proxy server er ikke aktiveret.");
             }
@@ -105,16 +105,16 @@ namespace SpamBasher
             {
                 pop3server = _dataFromMailClient.Substring(_dataFromMailClient.IndexOf("/") + 1, _dataFromMailClient.Length - _dataFromMailClient.IndexOf("/") - 1);
                 username = _dataFromMailClient.Substring(5, _dataFromMailClient.IndexOf("/") - 5);
-                pOP3ClientToMailServer.connect(pop3server);
-                sendDataToMailClient(pOP3ClientToMailServer.USER(username) + CRLF);
+                pop3ClientToMailServer.connect(pop3server);
+                sendDataToMailClient(pop3ClientToMailServer.USER(username) + CRLF);
             }
             if (_dataFromMailClient.IndexOf("AUTH") > -1)
             {
-                sendDataToMailClient(pOP3ClientToMailServer.USER() + CRLF);
+                sendDataToMailClient(pop3ClientToMailServer.USER() + CRLF);
             }
             if (_dataFromMailClient.IndexOf("CAPA") > -1)
             {
-                sendDataToMailClient(pOP3ClientToMailServer.USER() + CRLF);
+                sendDataToMailClient(pop3ClientToMailServer.USER() + CRLF);
             }
             if (_dataFromMailClient.IndexOf("PASS") > -1)
             {
@@ -131,30 +131,30 @@ namespace SpamBasher
                     this.mailAccount.password = password;
                     this.mailAccount.insert();
                 }
-                sendDataToMailClient(pOP3ClientToMailServer.PASS(password) + CRLF);
+                sendDataToMailClient(pop3ClientToMailServer.PASS(password) + CRLF);
             }
             if (_dataFromMailClient.IndexOf("STAT") > -1)
             {
-                sendDataToMailClient(pOP3ClientToMailServer.STAT() + CRLF);
+                sendDataToMailClient(pop3ClientToMailServer.STAT() + CRLF);
             }
             if (_dataFromMailClient.IndexOf("QUIT") > -1)
             {
-                sendDataToMailClient(pOP3ClientToMailServer.QUIT() + CRLF);
+                sendDataToMailClient(pop3ClientToMailServer.QUIT() + CRLF);
             }
             if (_dataFromMailClient.IndexOf("RETR") > -1)
             {
                 messageNo = _dataFromMailClient.Substring(5, _dataFromMailClient.Length - 5);
-                pOP3ClientToMailServer.RETRProxy(System.Convert.ToInt32(messageNo), socketStream);
+                pop3ClientToMailServer.RETRProxy(System.Convert.ToInt32(messageNo), socketStream);
             }
             if (_dataFromMailClient.IndexOf("DELE") > -1)
             {
                 messageNo = _dataFromMailClient.Substring(5, _dataFromMailClient.Length - 5);
-                sendDataToMailClient(pOP3ClientToMailServer.DELE(System.Convert.ToInt32(messageNo)) + "." + CRLF);
+                sendDataToMailClient(pop3ClientToMailServer.DELE(System.Convert.ToInt32(messageNo)) + "." + CRLF);
             }
             if ((_dataFromMailClient.IndexOf("LIST") > -1) || (_dataFromMailClient.IndexOf("UIDL") > -1))
             {
-                dataFromMailServer = ((_dataFromMailClient.IndexOf("UIDL") > -1) ? pOP3ClientToMailServer.UIDL() : pOP3ClientToMailServer.LIST()) + "." + CRLF;
-                checkMails(dataFromMailServer, pOP3ClientToMailServer, mailAccount, socketStream);
+                dataFromMailServer = ((_dataFromMailClient.IndexOf("UIDL") > -1) ? pop3ClientToMailServer.UIDL() : pop3ClientToMailServer.LIST()) + "." + CRLF;
+                checkMails(dataFromMailServer, pop3ClientToMailServer, mailAccount, socketStream);
             }
         }
         private void checkMails(string theReply, POP3client _pop3Client, MailAccount _mailAccount, NetworkStream _socketStream)
