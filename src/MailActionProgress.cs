@@ -122,7 +122,7 @@ namespace SpamBasher
             this.buttonCancel.Name = "buttonCancel";
             this.buttonCancel.TabIndex = 4;
             this.buttonCancel.Text = "Afbryd";
-            this.buttonCancel.Click += new System.EventHandler(this.button1_Click);
+            this.buttonCancel.Click += new System.EventHandler(this.buttonCancel_Click);
             // 
             // labelSpamCount
             // 
@@ -368,7 +368,7 @@ namespace SpamBasher
 			readThread.Start();
         }
 
-        private void button1_Click(object sender, System.EventArgs e)
+        private void buttonCancel_Click(object sender, System.EventArgs e)
         {
             stopMessageThread();
             this.Close();
