@@ -251,8 +251,7 @@ namespace SpamBasher
                         {
                             if ((!isSpam) && mailAccount.UseWhiteList)
                             {
-                                Whitelist whitelist;
-                                whitelist = new Whitelist();
+                                Whitelist whitelist = new Whitelist();
                                 if (!whitelist.find(mailMessage.from.Trim()))
                                 {
                                     isSpam = true;

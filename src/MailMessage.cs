@@ -67,8 +67,7 @@ namespace SpamBasher
             req.KeepAlive = true;
             req.Timeout = timeout * 1000;
             HttpWebResponse res = null;
-            string reply;
-            reply = "";
+            string reply = "";
             try
             {
                 res = (HttpWebResponse)req.GetResponse();

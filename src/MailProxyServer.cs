@@ -62,7 +62,7 @@ namespace SpamBasher
             {
                 tcpListener = new TcpListener(IPAddress.Loopback, 110);
                 tcpListener.Start();
-                while (1 == 1)
+                while (true)
                 {
                     setStatusBarText("Mail proxy server er aktiveret. Venter på forbindelse.");
                     connection = tcpListener.AcceptSocket();
@@ -180,8 +180,7 @@ namespace SpamBasher
 
                      if ((!containsSpam) && (mailAccount.UseWhiteList))
                      {
-                         Whitelist whitelist;
-                         whitelist = new Whitelist();
+                         Whitelist whitelist = new Whitelist();
                          if (!whitelist.find(mailMessage.from.Trim()))
                          {
                              containsSpam = true;
