@@ -35,6 +35,7 @@ namespace SpamBasher
             try
             {
                 readThread = new System.Threading.Thread(new System.Threading.ThreadStart(this.runServer));
+                tcpListener = new TcpListener(IPAddress.Loopback, 110);
                 this.serverStarted = true;
                 readThread.Start();
             }
@@ -60,7 +61,6 @@ namespace SpamBasher
             string dataFromMailClient = "";
             try
             {
-                tcpListener = new TcpListener(IPAddress.Loopback, 110);
                 tcpListener.Start();
                 while (true)
                 {
